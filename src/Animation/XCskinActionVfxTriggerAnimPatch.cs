@@ -261,7 +261,7 @@ public static class XCskinActionVfxTriggerAnimPatch
         }
     }
 
-    private static void TryAddIdleLoop(NCreature node)
+    internal static void TryAddIdleLoop(NCreature node)
     {
         try
         {
@@ -310,7 +310,7 @@ public static class XCskinActionVfxTriggerAnimPatch
 
     // ---------- 坐标 / 层级辅助 ----------
 
-    private static bool TryGetRoomAndNode(Creature creature, out NCombatRoom room, out NCreature node)
+    internal static bool TryGetRoomAndNode(Creature creature, out NCombatRoom room, out NCreature node)
     {
         room = NCombatRoom.Instance;
         node = null;
@@ -332,7 +332,7 @@ public static class XCskinActionVfxTriggerAnimPatch
         }
     }
 
-    private static Vector2 GetFootPos(NCreature creatureNode)
+    internal static Vector2 GetFootPos(NCreature creatureNode)
     {
         try
         {
@@ -361,7 +361,7 @@ public static class XCskinActionVfxTriggerAnimPatch
         return creatureNode.GlobalPosition;
     }
 
-    private static Vector2 GetTargetCenterPos(NCreature creatureNode)
+    internal static Vector2 GetTargetCenterPos(NCreature creatureNode)
     {
         try
         {
@@ -402,7 +402,7 @@ public static class XCskinActionVfxTriggerAnimPatch
         return null;
     }
 
-    private static float GetVisualScaleX(NCreature node)
+    internal static float GetVisualScaleX(NCreature node)
     {
         try
         {
@@ -449,7 +449,7 @@ public static class XCskinActionVfxTriggerAnimPatch
     }
 
     /// <summary>前排 VFX——统一放到震动层容器里让震动生效。</summary>
-    private static void PlayOneShotFront(NCombatRoom room, Vector2 pos, string scenePath, string anim, float? uniformScale)
+    internal static void PlayOneShotFront(NCombatRoom room, Vector2 pos, string scenePath, string anim, float? uniformScale)
     {
         if (string.IsNullOrWhiteSpace(scenePath))
             return;
@@ -460,7 +460,7 @@ public static class XCskinActionVfxTriggerAnimPatch
     }
 
     /// <summary>按文件名后缀区分 _b/_d（背景层）vs 其余（前景层/震动层）。</summary>
-    private static void PlayOneShotAutoLayer(NCombatRoom room, Vector2 pos, string scenePath, string anim, float? uniformScale)
+    internal static void PlayOneShotAutoLayer(NCombatRoom room, Vector2 pos, string scenePath, string anim, float? uniformScale)
     {
         if (string.IsNullOrWhiteSpace(scenePath))
             return;

@@ -135,3 +135,17 @@ public readonly record struct XCskinAttackSequenceProfile(
     string EndAnim,
     string EndVfxF,
     XCskinAttackTeleportProfile? Teleport);
+
+/// <summary>
+/// The seven teleport step scenes, then the clip names that the B and F step scenes play.
+/// </summary>
+public readonly record struct XCskinTeleportVfxSet(
+    string StepPlayerMoveB,
+    string StepPlayerMoveF,
+    string StepTargetArriveB,
+    string StepTargetArriveF,
+    string StepPlayerArriveB,
+    string StepPlayerArriveF,
+    string StepTargetMove,
+    string StepAnimB,
+    string StepAnimF);

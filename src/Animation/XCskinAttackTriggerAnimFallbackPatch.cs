@@ -65,7 +65,7 @@ public static class XCskinAttackTriggerAnimFallbackPatch
         return false;
     }
 
-    private static bool IsOstyAttackCard(MegaCrit.Sts2.Core.Models.CardModel card)
+    internal static bool IsOstyAttackCard(MegaCrit.Sts2.Core.Models.CardModel card)
     {
         try
         {

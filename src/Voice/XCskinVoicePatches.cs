@@ -1,8 +1,9 @@
+using System;
 using HarmonyLib;
 using ObraTra.Mechanics.Visual;
 using MegaCrit.Sts2.Core.Combat;
 using MegaCrit.Sts2.Core.Context;
-using MegaCrit.Sts2.Core.Entities.Characters;
+using MegaCrit.Sts2.Core.Entities.Cards;
 using MegaCrit.Sts2.Core.Entities.Creatures;
 using MegaCrit.Sts2.Core.GameActions;
 using MegaCrit.Sts2.Core.GameActions.Multiplayer;
@@ -138,5 +139,34 @@ public static class XCskinRoomVoicePatch
             return;
 
         XCskinVoicePlayer.Play("res://ArtWorks/torrevik/necrobinder_v/vo_necrobinder_rest_01.ogg");
+    }
+}
+
+/// <summary>
+/// Voices the local target player's card plays: the special card's own line, else an attack line for an
+/// attack, else a skill/power line for a skill or power.
+/// </summary>
+[HarmonyPatch(typeof(Hook), nameof(Hook.BeforeCardPlayed))]
+public static class XCskinCardPlayVoicePatch
+{
+    [HarmonyPostfix]
+    public static void Postfix(object combatState, CardPlay cardPlay)
+    {
+        try
+        {
+            var card = cardPlay?.Card;
+            if (card == null || !XCskinTarget.IsMineTargetCard(card))
+                return;
+
+            if (string.Equals(card.Id.Entry, XCskinProfile.SpecialCardIdEntry, StringComparison.Ordinal))
+                XCskinVoicePlayer.Play(XCskinProfile.VoiceSpecialCard);
+            else if (card.Type == CardType.Attack)
+                XCskinVoicePlayer.PlayRandom(XCskinProfile.VoiceAttackCandidates);
+            else if (card.Type == CardType.Skill || card.Type == CardType.Power)
+                XCskinVoicePlayer.PlayRandom(XCskinProfile.VoiceSkillAndPowerCandidates);
+        }
+        catch
+        {
+        }
     }
 }
