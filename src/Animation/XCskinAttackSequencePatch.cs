@@ -88,7 +88,7 @@ public static class XCskinAttackSequencePatch
             Log.Warn($"[XCskin_skin00] Attack proxy failed: {e.GetType().Name}: {e.Message}");
         }
 
-        return TriggerOriginal(creature, triggerName, waitTime);
+        return TriggerOriginal(creature!, triggerName, waitTime);
     }
 
     /// <summary>Runs the game's own TriggerAnim; while it starts, IsInProxy keeps both patches out of it.</summary>
