@@ -11,9 +11,13 @@ public class StartTests
     [Fact]
     public void Load_applies_the_patches_and_turns_perf_on_only_with_XCSKIN_PERF_1()
     {
-        var plain = new HostRun(new[] { "combat" });
+        var plain = new HostRun(new[] { "combat" }, "--verbose");
         InOrder(plain.All, "Attack step transpiler healthy=True", "Loaded. perf=False");
-        Assert.Contains($"{Body} set battle_start", plain.All);
+        var loading = plain.All.Substring(0, plain.All.IndexOf("Loaded.", System.StringComparison.Ordinal));
+        Assert.Equal(32, Count(loading, "load res://ArtWorks/modspine/tscn_point/effect_scenes/"));
+        // Preloaded: the warmup that plays them all loads none again.
+        Assert.DoesNotContain("load res://ArtWorks/modspine/tscn_point/effect_scenes/", plain.After("combat"));
+        Assert.Contains($"{Body} set battle_start", plain.After("combat"));
 
         var perf = new HostRun(new string[0], env: ("XCSKIN_PERF", "1"));
         Assert.Contains("Loaded. perf=True", perf.All);

@@ -2,8 +2,9 @@
 // does (the class marked [ModInitializer], its named method), then plays the events it reads from
 // standard input, one a line, running frames between them until what they started has played out.
 // What a player would see or hear is printed by the stand-ins.
-//   dotnet run --project examples/Host -- [Necrobinder|Regent] [--other-attack-mod]
+//   dotnet run --project examples/Host -- [Necrobinder|Regent] [--other-attack-mod] [--verbose]
 // --other-attack-mod: another mod has wrapped the Attack trigger of the attack step before this one loads.
+// --verbose: the engine also prints each resource it loads from disk.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -59,6 +60,7 @@ public sealed class HostProgram
 
     public static int Main(string[] args)
     {
+        ResourceLoader.Verbose = args.Contains("--verbose");
         if (args.Contains("--other-attack-mod"))
             OtherAttackMod.Apply();
         var host = new HostProgram(args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal)) ?? "Necrobinder");
@@ -124,7 +126,7 @@ public sealed class HostProgram
                 case "pad": CardPlay<NControllerCardPlay>(w[1], owner).Start(); break;
                 case "cancel": _plays[w[1]].CancelPlayCard(); break;
                 case "padcancel": _plays[w[1]]._Input(new InputEventAction { Action = MegaInput.cancel, Pressed = true }); break;
-                case "play": task = Play(w, owner); break;
+                case "play": task = Play(w, owner, Enum.Parse<CardType>(w[2], true)); break;
                 case "hit": task = CreatureCmd.Damage(_me.Creature, decimal.Parse(w[1], CultureInfo.InvariantCulture), ValueProp.Move, _enemy, null); break;
                 case "die": task = Hook.AfterDeath(_run, _combat, _me.Creature, w.Contains("saved"), 1f); break;
                 case "win": task = Hook.AfterCombatVictory(_run, _combat, _combatRoom); break;
@@ -135,7 +137,7 @@ public sealed class HostProgram
                 default: throw new FormatException("unknown event");
             }
         }
-        catch (Exception e) when (e is FormatException or IndexOutOfRangeException or KeyNotFoundException or OverflowException)
+        catch (Exception e) when (e is FormatException or ArgumentException or IndexOutOfRangeException or KeyNotFoundException or OverflowException)
         {
             Console.WriteLine($"[host] bad line skipped: {line} ({e.Message})");
             return;
@@ -164,9 +166,8 @@ public sealed class HostProgram
     }
 
     /// <summary>play ID attack|skill|power [enemy] [osty] [ally]</summary>
-    private async Task Play(string[] w, Player owner)
+    private async Task Play(string[] w, Player owner, CardType type)
     {
-        var type = Enum.Parse<CardType>(w[2], true);
         var tags = w.Contains("osty") ? new[] { CardTag.OstyAttack } : Array.Empty<CardTag>();
         CardModel card = w[1] == "BLIGHT_STRIKE" ? new BlightStrike(owner) : new CardModel(w[1], type, owner, tags);
         try

@@ -331,6 +331,9 @@ public static class ResourceLoader
 
     private static readonly Dictionary<string, Resource> Cache = new();
 
+    /// <summary>Prints each resource loaded from disk, as the engine's --verbose does.</summary>
+    public static bool Verbose { get; set; }
+
     /// <summary>res:// and user:// paths load as blank placeholders, cached per path; others don't load.</summary>
     public static T? Load<T>(string path, string? typeHint = null, CacheMode cacheMode = CacheMode.Reuse) where T : class
     {
@@ -347,6 +350,7 @@ public static class ResourceLoader
                     _ => new Resource()
                 };
                 res.ResourcePath = path;
+                if (Verbose) GD.Print("load " + path);
                 if (cacheMode != CacheMode.Ignore) Cache[path] = res;
             }
             return res as T;

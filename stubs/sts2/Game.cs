@@ -288,6 +288,9 @@ namespace MegaCrit.Sts2.Core.Multiplayer.Serialization
     {
         private int _length;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public PacketWriter() { }
+
         public byte[] Buffer { get; private set; } = new byte[64];
 
         public void WriteString(string value)
