@@ -182,7 +182,7 @@ public sealed class HostProgram
 
     private void Settings(string[] w)
     {
-        _settings.OpenSubmenu("general");
+        _settings.OpenSubmenu();
         for (var i = 1; i + 1 < w.Length; i += 2)
         {
             if (w[i] == "volume")

@@ -70,7 +70,7 @@ namespace MegaCrit.Sts2.Core.Helpers
 namespace MegaCrit.Sts2.Core.ValueProps
 {
     [Flags]
-    public enum ValueProp { None = 0, Move = 1, Unblockable = 2 }
+    public enum ValueProp { None = 0, Move = 1 }
 }
 
 namespace MegaCrit.Sts2.Core.Runs
@@ -196,9 +196,9 @@ namespace MegaCrit.Sts2.Core.Models.Cards
 
 namespace MegaCrit.Sts2.Core.Entities.Cards
 {
-    public enum CardType { Attack, Skill, Power, Status, Curse }
+    public enum CardType { Attack, Skill, Power, Curse }
 
-    public enum CardTag { Strike, Defend, OstyAttack }
+    public enum CardTag { OstyAttack }
 
     public sealed class CardPlay
     {
@@ -232,7 +232,6 @@ namespace MegaCrit.Sts2.Core.Entities.Creatures
 
     public sealed class DamageResult
     {
-        public int BlockedDamage { get; init; }
         public int UnblockedDamage { get; init; }
         public int OverkillDamage { get; init; }
     }
@@ -373,7 +372,7 @@ namespace MegaCrit.Sts2.Core.Commands
             var unblocked = (int)(amount - blocked);
             var overkill = Math.Max(0, unblocked - target.CurrentHp);
             target.CurrentHp -= unblocked - overkill;
-            var result = new DamageResult { BlockedDamage = (int)blocked, UnblockedDamage = unblocked - overkill, OverkillDamage = overkill };
+            var result = new DamageResult { UnblockedDamage = unblocked - overkill, OverkillDamage = overkill };
             var combat = target.CombatState;
             if (combat != null)
                 await Hook.AfterDamageReceived(new PlayerChoiceContext(), combat.RunState, combat, target, result, props, dealer, cardSource);

@@ -239,13 +239,7 @@ namespace MegaCrit.Sts2.Core.Nodes.Screens.Settings
     {
         public NSettingsScreen() { Name = "SettingsScreen"; }
 
-        public string OpenedSubmenu { get; private set; } = "";
-
-        public void OpenSubmenu(string name)
-        {
-            OpenedSubmenu = name;
-            OnSubmenuOpened();
-        }
+        public void OpenSubmenu() => OnSubmenuOpened();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnSubmenuOpened() { }
