@@ -1,3 +1,11 @@
+using System.Threading.Tasks;
+using MegaCrit.Sts2.Core.Entities.Cards;
+using MegaCrit.Sts2.Core.Entities.Players;
+using MegaCrit.Sts2.Core.Hooks;
+using MegaCrit.Sts2.Core.Models;
+using MegaCrit.Sts2.Core.Models.Characters;
+using ObraTra.Mechanics;
+using ObraTra.Mechanics.Animation;
 using Xunit;
 using static XCskin.Tests.HostRun;
 
@@ -114,5 +122,19 @@ public class ActionTests
         InOrder(attack, $"{Body} set attack_ready", $"{Body} set attack_play1", $"{Body} set attack_end");
         Assert.DoesNotContain("set Attack", attack);
         Assert.Contains("orlea_osty_attack_f.tscn", run.After("play BONE_HIT attack enemy osty"));
+    }
+
+    [Fact]
+    public async Task A_play_within_the_last_ones_lifetime_leaves_neither_play_current_after_it()
+    {
+        // In process: a nested play stacks on the same flow's plays, which the host's events never do.
+        XCskinMod.Initialize();
+        var owner = new Player(1, new Necrobinder(), "Necrobinder");
+        await Hook.BeforeCardPlayed(null!, new CardPlay(new CardModel("SOUL_SKILL", CardType.Skill, owner), null));
+        var nested = new CardPlay(new CardModel("STRIKE_NECROBINDER", CardType.Attack, owner), null);
+        await Hook.BeforeCardPlayed(null!, nested);
+        Assert.True(XCskinCardPlayContext.TryGetCurrent(out var current) && current == nested);
+        await Task.Delay(4500);
+        Assert.False(XCskinCardPlayContext.TryGetCurrent(out _));
     }
 }

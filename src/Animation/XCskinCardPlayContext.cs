@@ -110,7 +110,9 @@ public static class XCskinCardPlayContext
             // A newer play has started since, so this stale timer does nothing and leaves the pop
             // to the newest timer.
             if (Interlocked.Read(ref _token) != token) return;
-            PopIfTop(cardPlay);
+            // No play has started since this one, so it is on top and the plays left under it have
+            // stale timers: they are popped with it.
+            while (TryGetCurrent(out var top)) PopIfTop(top!);
         }
     }
 }
