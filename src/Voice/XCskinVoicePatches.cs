@@ -92,7 +92,7 @@ public static class XCskinDamageVoicePatch
         if (result.UnblockedDamage <= 0 && result.OverkillDamage <= 0)
             return;
 
-        XCskinVoicePlayer.Play("res://ArtWorks/torrevik/necrobinder_v/vo_necrobinder_hit_01.ogg");
+        XCskinVoicePlayer.Play(XCskinProfile.VoiceHit);
     }
 }
 
@@ -117,7 +117,7 @@ public static class XCskinDeathVoicePatch
         if (wasRemovalPrevented)
             return;
 
-        XCskinVoicePlayer.Play("res://ArtWorks/torrevik/necrobinder_v/vo_necrobinder_defeat_01.ogg");
+        XCskinVoicePlayer.Play(XCskinProfile.VoiceDefeat);
     }
 }
 
@@ -138,7 +138,7 @@ public static class XCskinRoomVoicePatch
         if (!XCskinTarget.IsTarget(LocalContext.GetMe(runState)))
             return;
 
-        XCskinVoicePlayer.Play("res://ArtWorks/torrevik/necrobinder_v/vo_necrobinder_rest_01.ogg");
+        XCskinVoicePlayer.Play(XCskinProfile.VoiceRest);
     }
 }
 
