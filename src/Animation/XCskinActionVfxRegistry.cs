@@ -15,13 +15,13 @@ public static class XCskinActionVfxRegistry
     public static readonly IReadOnlyDictionary<string, string> CardIdToAttackSequenceGroupId =
         new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["BLIGHT_STRIKE"] = "attack_teleport"
+            ["BLIGHT_STRIKE"] = XCskinAttackSequenceProfiles.AttackTeleportId
         };
 
     public static readonly IReadOnlyDictionary<string, string> CardIdToBuffCastGroupId =
         new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["REANIMATE"] = "u2_buff"
+            ["REANIMATE"] = XCskinCastVfxGroups.U2BuffId
         };
 
     /// <summary>
@@ -43,9 +43,9 @@ public static class XCskinActionVfxRegistry
         };
 
     public static bool EnableGlobalAttackSequenceForAllAttacks = true;
-    public static string DefaultAttackSequenceGroupId = "attack_default";
-    public static string DefaultBuffCastGroupId = "u1_buff";
-    public static string DefaultDebuffCastGroupId = "debuff";
+    public static string DefaultAttackSequenceGroupId = XCskinAttackSequenceProfiles.AttackDefaultId;
+    public static string DefaultBuffCastGroupId = XCskinCastVfxGroups.BuffId;
+    public static string DefaultDebuffCastGroupId = XCskinCastVfxGroups.DebuffId;
 
     public static void RegisterPrewarm()
     {
@@ -184,13 +184,13 @@ public static class XCskinActionVfxRegistry
     /// </summary>
     private static bool TryGetAttackSequenceById(string groupId, out XCskinAttackSequenceProfile profile)
     {
-        if (string.Equals(groupId, "attack_default", StringComparison.Ordinal))
+        if (string.Equals(groupId, XCskinAttackSequenceProfiles.AttackDefaultId, StringComparison.Ordinal))
         {
             profile = XCskinAttackSequenceProfiles.AttackDefault;
             return true;
         }
 
-        if (string.Equals(groupId, "attack_teleport", StringComparison.Ordinal))
+        if (string.Equals(groupId, XCskinAttackSequenceProfiles.AttackTeleportId, StringComparison.Ordinal))
         {
             profile = XCskinAttackSequenceProfiles.AttackTeleport;
             return true;
@@ -206,19 +206,19 @@ public static class XCskinActionVfxRegistry
     /// </summary>
     private static bool TryGetCastById(string groupId, out XCskinCastSequenceProfile profile)
     {
-        if (string.Equals(groupId, "u1_buff", StringComparison.Ordinal))
+        if (string.Equals(groupId, XCskinCastVfxGroups.BuffId, StringComparison.Ordinal))
         {
             profile = XCskinCastVfxGroups.Buff;
             return true;
         }
 
-        if (string.Equals(groupId, "u2_buff", StringComparison.Ordinal))
+        if (string.Equals(groupId, XCskinCastVfxGroups.U2BuffId, StringComparison.Ordinal))
         {
             profile = XCskinCastVfxGroups.U2Buff;
             return true;
         }
 
-        if (string.Equals(groupId, "debuff", StringComparison.Ordinal))
+        if (string.Equals(groupId, XCskinCastVfxGroups.DebuffId, StringComparison.Ordinal))
         {
             profile = XCskinCastVfxGroups.Debuff;
             return true;
