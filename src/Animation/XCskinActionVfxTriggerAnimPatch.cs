@@ -107,13 +107,13 @@ public static class XCskinActionVfxTriggerAnimPatch
             node.SpineAnimation.SetAnimation("defend", false, 0);
             TryAddIdleLoop(node);
 
-            var ww = Mathf.Max(waitTime, 0f);
-            if (ww <= 0f)
+            var wait = Mathf.Max(waitTime, 0f);
+            if (wait <= 0f)
                 return;
 
             // The scaled wait takes between half of waitTime and all of it, so the defend
             // animation holds the game about as long as the trigger it replaces.
-            await Cmd.CustomScaledWait(ww * 0.5f, ww).ConfigureAwait(false);
+            await Cmd.CustomScaledWait(wait * 0.5f, wait).ConfigureAwait(false);
         }
         catch
         {
@@ -184,14 +184,12 @@ public static class XCskinActionVfxTriggerAnimPatch
             }
 
             // 播 ready 动画
-            var casterFoot = GetFootPos(casterNode);
-            float visualScaleX = GetVisualScaleX(casterNode);
-            var vfxPos = casterFoot;
-            var vfxScale = visualScaleX;
+            var vfxPos = GetFootPos(casterNode);
+            var vfxScale = GetVisualScaleX(casterNode);
             var targetVfxPos = vfxPos;
             // The u2_buff profile scales its effects by 1.2 and lifts them 3 px. Its ready effects
             // go 60 px below that point, which is 57 px below the foot.
-            if (string.Equals(profile.Id, "u2_buff", System.StringComparison.Ordinal))
+            if (string.Equals(profile.Id, XCskinCastVfxGroups.U2BuffId, Ordinal))
             {
                 vfxScale *= 1.2f;
                 vfxPos += new Vector2(0f, -3f);
@@ -201,14 +199,14 @@ public static class XCskinActionVfxTriggerAnimPatch
             casterNode.SpineAnimation.SetAnimation(profile.ReadyAnim, false, 0);
             // Ready effects use targetVfxPos. For every profile except u2_buff this is the same as
             // vfxPos.
-            PlayOneShotAutoLayer(room, targetVfxPos, profile.ReadyVfxB, "animation", vfxScale);
-            PlayOneShotFront(room, targetVfxPos, profile.ReadyVfxF, "animation", vfxScale);
+            PlayOneShotAutoLayer(room, targetVfxPos, profile.ReadyVfxB, XCskinCastVfxGroups.OneShotAnimName, vfxScale);
+            PlayOneShotFront(room, targetVfxPos, profile.ReadyVfxF, XCskinCastVfxGroups.OneShotAnimName, vfxScale);
 
             // 等 ready 播一会儿
             var readyLen = Mathf.Max(casterNode.GetCurrentAnimationLength(), 0.05f);
             // u2_buff waits for the full ready clip. Other profiles may move on to play after half
             // of it.
-            if (string.Equals(profile.Id, "u2_buff", System.StringComparison.Ordinal))
+            if (string.Equals(profile.Id, XCskinCastVfxGroups.U2BuffId, Ordinal))
                 await Cmd.CustomScaledWait(readyLen, readyLen);
             else
                 await Cmd.CustomScaledWait(readyLen * 0.5f, readyLen);
@@ -216,8 +214,8 @@ public static class XCskinActionVfxTriggerAnimPatch
             // 播 play 动画
             casterNode.SpineAnimation.SetAnimation(profile.PlayAnim, false, 0);
 
-            PlayOneShotAutoLayer(room, vfxPos, profile.PlayVfxB, "animation", vfxScale);
-            PlayOneShotAutoLayer(room, vfxPos, profile.PlayVfxF, "animation", vfxScale);
+            PlayOneShotAutoLayer(room, vfxPos, profile.PlayVfxB, XCskinCastVfxGroups.OneShotAnimName, vfxScale);
+            PlayOneShotAutoLayer(room, vfxPos, profile.PlayVfxF, XCskinCastVfxGroups.OneShotAnimName, vfxScale);
 
             Creature targetCreature = null;
             // If reading Target throws, this is treated as having no target, and the target
@@ -234,13 +232,13 @@ public static class XCskinActionVfxTriggerAnimPatch
                     var targetCenter = GetTargetCenterPos(targetNode);
                     float targetVisualScaleX = GetVisualScaleX(targetNode);
 
-                    PlayOneShotAutoLayer(room, targetCenter, profile.TargetVfxB, "animation", targetVisualScaleX);
-                    PlayOneShotAutoLayer(room, targetCenter, profile.TargetVfxF, "animation", targetVisualScaleX);
+                    PlayOneShotAutoLayer(room, targetCenter, profile.TargetVfxB, XCskinCastVfxGroups.OneShotAnimName, targetVisualScaleX);
+                    PlayOneShotAutoLayer(room, targetCenter, profile.TargetVfxF, XCskinCastVfxGroups.OneShotAnimName, targetVisualScaleX);
                     if (!string.IsNullOrWhiteSpace(profile.TargetVfxD))
                     {
                         var backLayer = room.BackCombatVfxContainer;
                         if (backLayer != null)
-                            XCskinOneShotVfx.PlaySpineOneShot(profile.TargetVfxD, "animation", backLayer, targetFoot, null, targetVisualScaleX);
+                            XCskinOneShotVfx.PlaySpineOneShot(profile.TargetVfxD, XCskinCastVfxGroups.OneShotAnimName, backLayer, targetFoot, null, targetVisualScaleX);
                     }
                 }
             }
