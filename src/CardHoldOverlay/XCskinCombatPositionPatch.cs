@@ -26,7 +26,7 @@ public static class XCskinCombatPositionPatch
     {
         // Base shift for the player and pets; it grows by 150 below when the character is the
         // profile's character type.
-        var offset = new Vector2(50f, 0f);
+        var offset = new Vector2(XCskinProfile.CombatPlayerOffsetX, XCskinProfile.CombatPlayerOffsetY);
         if (creatureNodes == null || creatureNodes.Count == 0)
         {
             return;
@@ -67,14 +67,14 @@ public static class XCskinCombatPositionPatch
         // The player gets the 50 shift even if the character check below fails, but pets are moved
         // only once Player is known to be non-null.
         self.Position += offset;
-        var self_player = self.Entity.Player;
-        if (self_player == null)
+        var selfPlayer = self.Entity.Player;
+        if (selfPlayer == null)
         {
             return;
         }
 
-        if (self_player.Character != null
-            && XCskinProfile.CharacterType.IsInstanceOfType(self_player.Character))
+        if (selfPlayer.Character != null
+            && XCskinProfile.CharacterType.IsInstanceOfType(selfPlayer.Character))
         {
             // Keeps the pets' offset in step with the extra player shift. Example: pets move by
             // 200, and Osty by 200 - 100 = 100.
@@ -88,7 +88,7 @@ public static class XCskinCombatPositionPatch
         for (var i = 0; i < creatureNodes.Count; i++)
         {
             var node = creatureNodes[i];
-            if (node == null || node.Entity.IsPlayer || node.Entity.PetOwner != self_player)
+            if (node == null || node.Entity.IsPlayer || node.Entity.PetOwner != selfPlayer)
             {
                 continue;
             }
