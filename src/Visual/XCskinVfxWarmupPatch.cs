@@ -89,9 +89,8 @@ public static class XCskinVfxWarmupPatch
 		{
 			parent.AddChildSafely(node);
 			node.GlobalPosition = new Vector2(200f, 200f);
-			var ci = node as CanvasItem;
 			// Alpha is set to 0.001, so the effect plays almost invisibly.
-			if (ci != null) { var c = ci.Modulate; c.A = 0.001f; ci.Modulate = c; }
+			var c = node.Modulate; c.A = 0.001f; node.Modulate = c;
 			TryPlayAny(node);
 		}
 		catch { }
