@@ -11,7 +11,7 @@ using static XCskin.Tests.HostRun;
 
 namespace XCskin.Tests;
 
-/// <summary>Jobs 7 to 9: cast, defend and attack sequences.</summary>
+/// <summary>Cast, defend and attack sequences.</summary>
 public class ActionTests
 {
     private const string Body = "spine Necrobinder/Visuals";

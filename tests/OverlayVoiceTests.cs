@@ -3,7 +3,7 @@ using static XCskin.Tests.HostRun;
 
 namespace XCskin.Tests;
 
-/// <summary>Jobs 6 and 10 to 13: card-hold overlay, voices, victory, death, settings.</summary>
+/// <summary>Card-hold overlay, voices, victory, death, settings.</summary>
 public class OverlayVoiceTests
 {
     private const string Ready = "scene + res://ArtWorks/modspine/tscn_point/necrobinder_ready_point.tscn parent=Necrobinder pos=(-300, 0)";

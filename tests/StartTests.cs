@@ -3,7 +3,7 @@ using static XCskin.Tests.HostRun;
 
 namespace XCskin.Tests;
 
-/// <summary>Jobs 1 to 5 and 14, 15: load, skin choice, combat start, placement, VFX warmup, BlightStrike, perf.</summary>
+/// <summary>Load, skin choice, combat start, placement, VFX warmup, BlightStrike, perf.</summary>
 public class StartTests
 {
     private const string Body = "spine Necrobinder/Visuals";
