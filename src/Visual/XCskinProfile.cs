@@ -65,9 +65,9 @@ public static class XCskinProfile
     {
         VoiceSelect,
         VoiceBasePath + "vo_necrobinder_start_01.ogg",
-        VoiceBasePath + "vo_necrobinder_hit_01.ogg",
-        VoiceBasePath + "vo_necrobinder_defeat_01.ogg",
-        VoiceBasePath + "vo_necrobinder_rest_01.ogg",
+        VoiceHit,
+        VoiceDefeat,
+        VoiceRest,
         VoiceBasePath + "vo_necrobinder_victory_01.ogg",
         VoiceBasePath + "vo_necrobinder_attack_01.ogg",
         VoiceBasePath + "vo_necrobinder_attack_02.ogg",
@@ -75,6 +75,6 @@ public static class XCskinProfile
         VoiceBasePath + "vo_necrobinder_debuff_01.ogg",
         VoiceBasePath + "vo_necrobinder_debuff_02.ogg",
         VoiceBasePath + "vo_necrobinder_buff_02.ogg",
-        VoiceBasePath + "vo_necrobinder_buff_01.ogg",
+        VoiceSpecialCard,
     };
 }
